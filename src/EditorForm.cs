@@ -92,6 +92,7 @@ namespace DisciplesMftEditor
             root.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             root.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             root.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
             Controls.Add(root);
 
             FlowLayoutPanel toolbar = new FlowLayoutPanel { Dock=DockStyle.Fill, AutoSize=true, Padding=new Padding(8), WrapContents=true };
@@ -184,8 +185,12 @@ namespace DisciplesMftEditor
             right.Controls.Add(bottom, 0, 3);
 
             StatusStrip status = new StatusStrip { BackColor=Color.FromArgb(13,19,15) };
-            statusLabel = new Label { Text="Відкрийте один із файлів .mft", ForeColor=Color.FromArgb(180,198,184), AutoSize=true };
-            gamePathLabel = new Label { AutoSize=true, ForeColor=Color.FromArgb(150,168,153), Margin=new Padding(18,0,0,0) };
+            statusLabel = new Label { Font=Font, Text="Відкрийте один із файлів .mft", ForeColor=Color.FromArgb(180,198,184), AutoSize=true };
+            gamePathLabel = new Label { Font=Font, AutoSize=true, ForeColor=Color.FromArgb(150,168,153), Margin=new Padding(18,0,0,0) };
+            // Under Mono a hosted label keeps the size it had when it was hosted, so it is fitted to
+            // each new text; a longer text would be cut.
+            EventHandler fit = delegate(object sender, EventArgs e) { ((Label)sender).Size = ((Label)sender).PreferredSize; };
+            statusLabel.TextChanged += fit; gamePathLabel.TextChanged += fit;
             ToolStripControlHost host = new ToolStripControlHost(statusLabel);
             ToolStripControlHost pathHost = new ToolStripControlHost(gamePathLabel);
             status.Items.Add(host);
