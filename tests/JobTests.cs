@@ -29,6 +29,10 @@ namespace DisciplesMftEditor.Tests
                 Assert.Equal(saved == "" ? "Шлях до гри не задано" : "Гра: " + saved, Window.Get<Label>(form, "gamePathLabel").Text);
                 Assert.True(Window.Get<Button>(form, "openButton").Enabled);
                 Assert.False(Window.Get<Button>(form, "saveButton").Enabled);
+                // The toolbar wraps inside the window, and the status text is not cut.
+                Assert.InRange(Window.Get<Button>(form, "openButton").Parent.Width, 1, form.ClientSize.Width);
+                Label status = Window.Get<Label>(form, "statusLabel");
+                Assert.Equal(status.PreferredSize, status.Size);
             }
         }
 
@@ -41,6 +45,9 @@ namespace DisciplesMftEditor.Tests
                 Assert.True(Window.Get<Button>(form, "saveButton").Enabled);
                 Assert.Equal("Літера А · C0", Window.Get<Label>(form, "glyphTitle").Text);
                 Assert.Equal(0xBF, Window.Get<ListBox>(form, "slotList").SelectedIndex);
+                Label status = Window.Get<Label>(form, "statusLabel");
+                Assert.Equal("normal.mft · 8240 байт · змін: 0", status.Text);
+                Assert.Equal(status.PreferredSize, status.Size);
             }
             string text = Path.GetTempFileName();
             File.WriteAllText(text, "not a font, just some words");
