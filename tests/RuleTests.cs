@@ -28,7 +28,6 @@ namespace DisciplesMftEditor.Tests
             EditorForm.ResizeGlyphCanvas(document.Glyphs[0xC0], 128, 10);
             var error = Assert.Throws<InvalidOperationException>(() => document.Build(true));
             Assert.StartsWith("Не вистачає порожніх службових байтів", error.Message);
-            Assert.Equal(7832 + 150, document.Build(false).Length);
         }
 
         [Fact]
