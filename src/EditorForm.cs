@@ -191,10 +191,8 @@ namespace DisciplesMftEditor
             // each new text; a longer text would be cut.
             EventHandler fit = delegate(object sender, EventArgs e) { ((Label)sender).Size = ((Label)sender).PreferredSize; };
             statusLabel.TextChanged += fit; gamePathLabel.TextChanged += fit;
-            ToolStripControlHost host = new ToolStripControlHost(statusLabel);
-            ToolStripControlHost pathHost = new ToolStripControlHost(gamePathLabel);
-            status.Items.Add(host);
-            status.Items.Add(pathHost);
+            status.Items.Add(new ToolStripControlHost(statusLabel));
+            status.Items.Add(new ToolStripControlHost(gamePathLabel));
             root.Controls.Add(status, 0, 2);
         }
 

@@ -45,8 +45,7 @@ namespace DisciplesMftEditor
         public static MftDocument Load(string path)
         {
             byte[] data = File.ReadAllBytes(path);
-            MftDocument document = LoadBytes(data, Path.GetFileName(path));
-            return document;
+            return LoadBytes(data, Path.GetFileName(path));
         }
 
         public static MftDocument LoadBytes(byte[] data, string sourceName)
