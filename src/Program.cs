@@ -67,12 +67,12 @@ namespace DisciplesMftEditor {
                 if (narrowedRebalance.Length != doc.OriginalLength)
                     throw new Exception(name + ": smaller rebalance size mismatch");
                 // Revalidate the modified font through the same loader used by the editor.
-                string ramTest = Path.GetTempFileName();
+                string reloadPath = Path.GetTempFileName();
                 try {
-                    File.WriteAllBytes(ramTest, rebalanced);
-                    MftDocument.Load(ramTest);
+                    File.WriteAllBytes(reloadPath, rebalanced);
+                    MftDocument.Load(reloadPath);
                 } finally {
-                    File.Delete(ramTest);
+                    File.Delete(reloadPath);
                 }
                 lines.Add(name + ".mft OK — " + doc.OriginalLength + " bytes");
             }
