@@ -164,7 +164,7 @@ namespace DisciplesMftEditor
                 try
                 {
                     var name = process.ProcessName.ToLowerInvariant();
-                    if ((name == "discipl2" || name == "disciples2") && !name.Contains("mft_editor")) return true;
+                    if (name == "discipl2" || name == "disciples2") return true;
                 }
                 catch { }
                 finally { process.Dispose(); }
